@@ -375,8 +375,8 @@ namespace VelraTro.DataAccess.Dapper
         public object Transaction => _transaction;
 
         /// <summary>
-        /// True from the first statement run with UseTransaction on until disposal. It stays true
-        /// after Commit, because Commit does not clear the field.
+        /// True from the first statement run with UseTransaction on until Commit or disposal,
+        /// which both clear the field.
         /// </summary>
         public bool IsOpenedTransaction => _transaction != null;
 
@@ -408,6 +408,8 @@ namespace VelraTro.DataAccess.Dapper
                     _transaction.Commit();
                     _logger.LogWarning("[Database Transaction] Transaction committed successfully.");
                 }
+                _transaction.Dispose();
+                _transaction = null;
 
                 // The callback runs only after the commit succeeded. Any exception in the commit,
                 // or in the callback itself, is caught below, logged and not rethrown, so callers
@@ -848,16 +850,8 @@ namespace VelraTro.DataAccess.Dapper
 
             await BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
 
-            await Context.DbLock.WaitAsync(cancellationToken).ConfigureAwait(false);
-            try
-            {
-                // The row is loaded by id and then soft-deleted through the entity overload.
-                return await LogicDeleteAsync<T>(Get<object, T, T>(id), userId, cancellationToken).ConfigureAwait(false);
-            }
-            finally
-            {
-                Context.DbLock.Release();
-            }
+            // The row is loaded by id and then soft-deleted through the entity overload.
+            return await LogicDeleteAsync<T>(Get<object, T, T>(id), userId, cancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -923,6 +917,7 @@ namespace VelraTro.DataAccess.Dapper
         /// <returns>删除结果</returns>
         public async Task<bool> DeleteAsync<T>(string conditions, object parameters = null, CancellationToken cancellationToken = default)
         {
+            conditions = GetFilter(conditions);
             cancellationToken = GetCancellationToken(cancellationToken);
 
             await BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
@@ -1716,6 +1711,8 @@ namespace VelraTro.DataAccess.Dapper
                         }
                         _logger.LogWarning("[Database Transaction] Transaction committed successfully.");
                     }
+                    _transaction.Dispose();
+                    _transaction = null;
                 }
                 finally
                 {
