@@ -1,7 +1,22 @@
+using System.ComponentModel.DataAnnotations;
+using VelraTro.Model;
 using Xunit;
 
 namespace VelraTro.DataAccess.Tests
 {
+    /// <summary>A string key named by [Key] and a table named by the DataAnnotations [Table].</summary>
+    [System.ComponentModel.DataAnnotations.Schema.Table("tags")]
+    public class Tag : IDataEntity
+    {
+        [Key]
+        public string Code { get; set; }
+        public string Label { get; set; }
+
+        public void Clear()
+        {
+        }
+    }
+
     /// <summary>Reads, counts, inserts and deletes by conditions text and condition objects.</summary>
     public class SimpleCrudTests : DbTest
     {
@@ -85,6 +100,16 @@ namespace VelraTro.DataAccess.Tests
             Assert.Equal(new[] { "alice", "alice", "bob", "bob" }, rows.Select(i => i.Cby));
             Assert.All(rows, i => Assert.Equal((i.Cby, i.Cby, i.Cby), (i.Mby, i.CreateBy, i.ModifyBy)));
             Assert.All(rows, i => Assert.True(i.Cdt.HasValue && i.Mdt.HasValue && i.CreateTime.HasValue && i.ModifyTime.HasValue));
+        }
+
+        [Fact]
+        public async Task InsertKeepsANonNumericKeyAsTheEntityHoldsIt()
+        {
+            using var db = NewHelper();
+            db.Execute("CREATE TABLE tags (Code TEXT PRIMARY KEY, Label TEXT)");
+
+            Assert.Equal("red", await db.InsertAsync<string, Tag>(new Tag { Code = "red", Label = "Red" }));
+            Assert.Equal("Red", db.Get<string, Tag, Tag>("red").Label);
         }
 
         [Fact]
