@@ -201,13 +201,15 @@ namespace VelraTro.DataAccess.Dapper
 
             if (node is BinaryExpression comparison && Comparisons.TryGetValue(node.NodeType, out var comparer))
             {
+                var left = Operand(comparison.Left);
+                var right = Operand(comparison.Right);
                 // Comparing with null becomes IS NULL or IS NOT NULL, as "= NULL" matches nothing.
-                if (comparison.NodeType is ExpressionType.Equal or ExpressionType.NotEqual && (IsNull(comparison.Left) || IsNull(comparison.Right)))
+                if (comparison.NodeType is ExpressionType.Equal or ExpressionType.NotEqual && (left is (null, null) || right is (null, null)))
                 {
-                    var operand = IsNull(comparison.Right) ? comparison.Left : comparison.Right;
-                    return $"{Operand(operand, parameters)} IS {(comparison.NodeType == ExpressionType.Equal ? "" : "NOT ")}NULL";
+                    var operand = right is (null, null) ? left : right;
+                    return $"{Sql(operand, parameters)} IS {(comparison.NodeType == ExpressionType.Equal ? "" : "NOT ")}NULL";
                 }
-                return $"{Operand(comparison.Left, parameters)} {comparer} {Operand(comparison.Right, parameters)}";
+                return $"{Sql(left, parameters)} {comparer} {Sql(right, parameters)}";
             }
 
             // A bool property on its own is true when its column is.
@@ -218,16 +220,24 @@ namespace VelraTro.DataAccess.Dapper
         }
 
         /// <summary>
-        /// A property of the entity becomes its column; a value that does not depend on the
-        /// entity (a constant, a captured variable or a member of one) becomes a parameter.
+        /// A property of the entity gives its column; a value that does not depend on the entity
+        /// (a constant, a captured variable or a member of one) is evaluated once, here.
         /// </summary>
-        private static string Operand(Expression node, DynamicParameters parameters)
+        private static (string Column, object Value) Operand(Expression node)
         {
             if (Column(node) is string column)
-                return column;
+                return (column, null);
             if (!ParameterFinder.Uses(node))
-                return Parameter(Evaluate(node), parameters);
+                return (null, Evaluate(node));
             throw new NotSupportedException($"The predicate part {node} cannot be translated to SQL.");
+        }
+
+        /// <summary>
+        /// The column, or the value as a parameter.
+        /// </summary>
+        private static string Sql((string Column, object Value) operand, DynamicParameters parameters)
+        {
+            return operand.Column ?? Parameter(operand.Value, parameters);
         }
 
         private static string Column(Expression node)
@@ -235,11 +245,6 @@ namespace VelraTro.DataAccess.Dapper
             while (node is UnaryExpression { NodeType: ExpressionType.Convert or ExpressionType.ConvertChecked } convert)
                 node = convert.Operand;
             return node is MemberExpression { Expression: ParameterExpression } member ? SimpleCRUD.Quote(member.Member.Name) : null;
-        }
-
-        private static bool IsNull(Expression node)
-        {
-            return !ParameterFinder.Uses(node) && Evaluate(node) == null;
         }
 
         private static object Evaluate(Expression node)
