@@ -82,7 +82,7 @@ namespace VelraTro.DataAccess.Dapper
 
         public static int RecordCount<T>(IDbConnection connection, string conditions = "", object parameters = null, IDbTransaction transaction = null, int? commandTimeout = null, ILogger logger = null)
         {
-            return connection.ExecuteScalarWithProfiler<int>(Command($"SELECT COUNT(*) FROM {GetTableName(typeof(T))} {conditions}", Parameters(parameters), transaction, commandTimeout, logger));
+            return connection.ExecuteScalarWithProfiler<int>(CountCommand<T>(conditions, parameters, transaction, commandTimeout, logger, default));
         }
 
         public static int RecordCount<T>(IDbConnection connection, object whereConditions, IDbTransaction transaction = null, int? commandTimeout = null, ILogger logger = null)
@@ -93,7 +93,7 @@ namespace VelraTro.DataAccess.Dapper
 
         public static Task<int> RecordCountAsync<T>(IDbConnection connection, string conditions = "", object parameters = null, IDbTransaction transaction = null, int? commandTimeout = null, ILogger logger = null, CancellationToken cancellationToken = default)
         {
-            return connection.ExecuteScalarWithProfilerAsync<int>(Command($"SELECT COUNT(*) FROM {GetTableName(typeof(T))} {conditions}", Parameters(parameters), transaction, commandTimeout, logger, cancellationToken));
+            return connection.ExecuteScalarWithProfilerAsync<int>(CountCommand<T>(conditions, parameters, transaction, commandTimeout, logger, cancellationToken));
         }
 
         public static Task<int> RecordCountAsync<T>(IDbConnection connection, object whereConditions, IDbTransaction transaction = null, int? commandTimeout = null, ILogger logger = null, CancellationToken cancellationToken = default)
@@ -104,7 +104,7 @@ namespace VelraTro.DataAccess.Dapper
 
         public static bool Exists<T>(IDbConnection connection, string conditions = "", object parameters = null, IDbTransaction transaction = null, int? commandTimeout = null, ILogger logger = null)
         {
-            return connection.ExecuteScalarWithProfiler<bool>(Command($"SELECT EXISTS(SELECT 1 FROM {GetTableName(typeof(T))} {conditions})", Parameters(parameters), transaction, commandTimeout, logger));
+            return connection.ExecuteScalarWithProfiler<bool>(ExistsCommand<T>(conditions, parameters, transaction, commandTimeout, logger, default));
         }
 
         public static bool Exists<T>(IDbConnection connection, object whereConditions, IDbTransaction transaction = null, int? commandTimeout = null, ILogger logger = null)
@@ -115,7 +115,7 @@ namespace VelraTro.DataAccess.Dapper
 
         public static Task<bool> ExistsAsync<T>(IDbConnection connection, string conditions = "", object parameters = null, IDbTransaction transaction = null, int? commandTimeout = null, ILogger logger = null, CancellationToken cancellationToken = default)
         {
-            return connection.ExecuteScalarWithProfilerAsync<bool>(Command($"SELECT EXISTS(SELECT 1 FROM {GetTableName(typeof(T))} {conditions})", Parameters(parameters), transaction, commandTimeout, logger, cancellationToken));
+            return connection.ExecuteScalarWithProfilerAsync<bool>(ExistsCommand<T>(conditions, parameters, transaction, commandTimeout, logger, cancellationToken));
         }
 
         public static Task<bool> ExistsAsync<T>(IDbConnection connection, object whereConditions, IDbTransaction transaction = null, int? commandTimeout = null, ILogger logger = null, CancellationToken cancellationToken = default)
@@ -288,6 +288,16 @@ namespace VelraTro.DataAccess.Dapper
                 parameters.Add("RowOffset", offset);
             }
             return Command(sql, parameters, transaction, commandTimeout, logger, cancellationToken, buffered);
+        }
+
+        private static CommandDefinition CountCommand<T>(string conditions, object parameters, IDbTransaction transaction, int? commandTimeout, ILogger logger, CancellationToken cancellationToken)
+        {
+            return Command($"SELECT COUNT(*) FROM {GetTableName(typeof(T))} {conditions}", Parameters(parameters), transaction, commandTimeout, logger, cancellationToken);
+        }
+
+        private static CommandDefinition ExistsCommand<T>(string conditions, object parameters, IDbTransaction transaction, int? commandTimeout, ILogger logger, CancellationToken cancellationToken)
+        {
+            return Command($"SELECT EXISTS(SELECT 1 FROM {GetTableName(typeof(T))} {conditions})", Parameters(parameters), transaction, commandTimeout, logger, cancellationToken);
         }
 
         internal static CommandDefinition DeleteCommand<T>(string conditions, DynamicParameters parameters, IDbTransaction transaction, int? commandTimeout, ILogger logger, CancellationToken cancellationToken)
