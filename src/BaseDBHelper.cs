@@ -412,8 +412,7 @@ namespace VelraTro.DataAccess.Dapper
                 _transaction = null;
 
                 // The callback runs only after the commit succeeded. Any exception in the commit,
-                // or in the callback itself, is caught below, logged and not rethrown, so callers
-                // cannot see that the commit failed.
+                // or in the callback itself, is logged below and rethrown to the caller.
                 action?.Invoke(); // 执行回调函数
 
                 watch.Stop();
@@ -424,8 +423,8 @@ namespace VelraTro.DataAccess.Dapper
             }
             catch (Exception ex)
             {
-                // All errors are swallowed here. Commit never throws.
                 _logger.LogError(ex, ex.Message);
+                throw;
             }
         }
 
@@ -479,57 +478,64 @@ namespace VelraTro.DataAccess.Dapper
 
             try
             {
-                // Ending the helper's scope is an implicit commit. With no recorded exception, or
-                // only a NotRollBackException, the transaction is committed. Any other recorded
-                // exception rolls it back.
-                if (IsRollback == false && _transaction != null)
+                try
                 {
-                    if (Context.Exception == null || Context.Exception is NotRollBackException)
+                    // Ending the helper's scope is an implicit commit. With no recorded exception, or
+                    // only a NotRollBackException, the transaction is committed. Any other recorded
+                    // exception rolls it back.
+                    if (IsRollback == false && _transaction != null)
                     {
-                        if (_capTransaction != null)
+                        if (Context.Exception == null || Context.Exception is NotRollBackException)
                         {
-                            _capTransaction.Commit();
-                            _logger.LogWarning("[Database Transaction] Transaction committed successfully.");
+                            if (_capTransaction != null)
+                            {
+                                _capTransaction.Commit();
+                                _logger.LogWarning("[Database Transaction] Transaction committed successfully.");
+                            }
+                            else if (_transaction != null)
+                            {
+                                _transaction.Commit();
+                                _logger.LogWarning("[Database Transaction] Transaction committed successfully.");
+                            }
                         }
-                        else if (_transaction != null)
+                        else
                         {
-                            _transaction.Commit();
-                            _logger.LogWarning("[Database Transaction] Transaction committed successfully.");
+                            RollBack();
                         }
                     }
-                    else
+                }
+                finally
+                {
+                    // The transaction is disposed before the connection is closed, and the field is
+                    // cleared so a second Dispose does not touch it again.
+                    // Both happen even when the commit above threw.
+                    if (_transaction != null)
                     {
-                        RollBack();
+                        _transaction.Dispose();
+                        _transaction = null;
+                    }
+
+                    // The connection is closed if needed and then disposed. _connection is not
+                    // cleared, so calling Connection after disposal returns the disposed instance
+                    // rather than creating a new one.
+                    if (_connection != null)
+                    {
+                        if (_connection.State != ConnectionState.Closed)
+                        {
+                            _connection.Close();
+                        }
+                        _connection.Dispose();
                     }
                 }
 
-                // The transaction is disposed before the connection is closed, and the field is
-                // cleared so a second Dispose does not touch it again.
-                if (_transaction != null)
-                {
-                    _transaction.Dispose();
-                    _transaction = null;
-                }
-
-                // The connection is closed if needed and then disposed. _connection is not
-                // cleared, so calling Connection after disposal returns the disposed instance
-                // rather than creating a new one.
-                if (_connection != null)
-                {
-                    if (_connection.State != ConnectionState.Closed)
-                    {
-                        _connection.Close();
-                    }
-                    _connection.Dispose();
-                }
-
-                // Set only when every step succeeded. If any step throws, the error is logged, not
+                // Set only when every step succeeded. If any step throws, the error is logged and
                 // rethrown, and IsDisposed stays false.
                 IsDisposed = true;
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, ex.Message);
+                throw;
             }
             finally
             {
@@ -577,8 +583,8 @@ namespace VelraTro.DataAccess.Dapper
 
             // Context.DbLock is shared by every async call on this context, because one connection
             // and one transaction serve all of them and their commands must not overlap. The lock
-            // is taken after BeginTransactionAsync, because opening and starting the transaction
-            // do not take it.
+            // is taken after BeginTransactionAsync, which takes and releases it itself around
+            // opening and starting the transaction.
             await Context.DbLock.WaitAsync(cancellationToken).ConfigureAwait(false);
             try
             {
@@ -1627,45 +1633,56 @@ namespace VelraTro.DataAccess.Dapper
         public virtual async Task BeginTransactionAsync(CancellationToken cancellationToken = default)
         {
             cancellationToken = GetCancellationToken(cancellationToken);
-            await OpenAsync(cancellationToken).ConfigureAwait(false);
 
-            if (!Context.UseTransaction)
-                return;
-
-            if (_connection == null || _transaction == null)
+            // Taken around the open and the begin, so concurrent async calls on one context neither
+            // open the connection twice nor start a second transaction.
+            await Context.DbLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+            try
             {
-                var watch = new Stopwatch();
-                watch.Start();
+                await OpenAsync(cancellationToken).ConfigureAwait(false);
 
-                // DbConnection supports a native async BeginTransactionAsync. Any other
-                // IDbConnection is started on the thread pool, and there the token only stops the
-                // work from being scheduled.
-                if (Connection is DbConnection dbConnection)
-                {
-                    var dbTransaction = await dbConnection.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
-                    _transaction = dbTransaction;
-                    _logger.LogWarning("[Database Transaction] Starting a new transaction.");
-                }
-                else
-                {
-                    var transaction = await Task.Run(() => Connection.BeginTransaction(), cancellationToken).ConfigureAwait(false);
-                    _transaction = transaction;
-                    _logger.LogWarning("[Database Transaction] Starting a new transaction.");
-                }
+                if (!Context.UseTransaction)
+                    return;
 
-                // Same CAP hookup as the synchronous BeginTransaction. It must run after
-                // _transaction is assigned, or CAP would be handed a null transaction.
-                _capTransaction = _provider.GetService<DotNetCore.CAP.CapTransactionBase>();
-                if (_capTransaction != null)
+                if (_connection == null || _transaction == null)
                 {
-                    _capTransaction.DbTransaction = _transaction;
-                }
+                    var watch = new Stopwatch();
+                    watch.Start();
 
-                watch.Stop();
-                if (watch.ElapsedMilliseconds > 10)
-                {
-                    _logger.LogInformation($"开启数据库事务，耗时：{watch.ElapsedMilliseconds}毫秒");
+                    // DbConnection supports a native async BeginTransactionAsync. Any other
+                    // IDbConnection is started on the thread pool, and there the token only stops the
+                    // work from being scheduled.
+                    if (Connection is DbConnection dbConnection)
+                    {
+                        var dbTransaction = await dbConnection.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
+                        _transaction = dbTransaction;
+                        _logger.LogWarning("[Database Transaction] Starting a new transaction.");
+                    }
+                    else
+                    {
+                        var transaction = await Task.Run(() => Connection.BeginTransaction(), cancellationToken).ConfigureAwait(false);
+                        _transaction = transaction;
+                        _logger.LogWarning("[Database Transaction] Starting a new transaction.");
+                    }
+
+                    // Same CAP hookup as the synchronous BeginTransaction. It must run after
+                    // _transaction is assigned, or CAP would be handed a null transaction.
+                    _capTransaction = _provider.GetService<DotNetCore.CAP.CapTransactionBase>();
+                    if (_capTransaction != null)
+                    {
+                        _capTransaction.DbTransaction = _transaction;
+                    }
+
+                    watch.Stop();
+                    if (watch.ElapsedMilliseconds > 10)
+                    {
+                        _logger.LogInformation($"开启数据库事务，耗时：{watch.ElapsedMilliseconds}毫秒");
+                    }
                 }
+            }
+            finally
+            {
+                Context.DbLock.Release();
             }
         }
 
@@ -1732,6 +1749,7 @@ namespace VelraTro.DataAccess.Dapper
             catch (Exception ex)
             {
                 _logger.LogError(ex, ex.Message);
+                throw;
             }
         }
 
@@ -1808,75 +1826,81 @@ namespace VelraTro.DataAccess.Dapper
 
             try
             {
-                // Same commit-or-rollback decision as Dispose. No cancellation token is passed, so
-                // disposal cannot be cut short by an aborted request.
-                if (IsRollback == false && _transaction != null)
+                try
                 {
-                    if (Context.Exception == null || Context.Exception is NotRollBackException)
+                    // Same commit-or-rollback decision as Dispose. No cancellation token is passed, so
+                    // disposal cannot be cut short by an aborted request.
+                    if (IsRollback == false && _transaction != null)
                     {
-                        if (_capTransaction != null)
+                        if (Context.Exception == null || Context.Exception is NotRollBackException)
                         {
-                            await _capTransaction.CommitAsync().ConfigureAwait(false);
-                            _logger.LogWarning("[Database Transaction] Transaction committed successfully.");
-                        }
-                        else if (_transaction != null)
-                        {
-                            if (_transaction is DbTransaction dbTransaction)
+                            if (_capTransaction != null)
                             {
-                                await dbTransaction.CommitAsync().ConfigureAwait(false);
+                                await _capTransaction.CommitAsync().ConfigureAwait(false);
+                                _logger.LogWarning("[Database Transaction] Transaction committed successfully.");
                             }
-                            else
+                            else if (_transaction != null)
                             {
-                                await Task.Run(() => _transaction.Commit()).ConfigureAwait(false);
+                                if (_transaction is DbTransaction dbTransaction)
+                                {
+                                    await dbTransaction.CommitAsync().ConfigureAwait(false);
+                                }
+                                else
+                                {
+                                    await Task.Run(() => _transaction.Commit()).ConfigureAwait(false);
+                                }
+                                _logger.LogWarning("[Database Transaction] Transaction committed successfully.");
                             }
-                            _logger.LogWarning("[Database Transaction] Transaction committed successfully.");
-                        }
-                    }
-                    else
-                    {
-                        // RollBackAsync takes Context.DbLock itself, so the lock must not be held
-                        // at this point.
-                        await RollBackAsync().ConfigureAwait(false);
-                    }
-                }
-
-                // DbTransaction and DbConnection are released through their async Dispose. Other
-                // implementations are released on the thread pool.
-                if (_transaction != null)
-                {
-                    if (_transaction is DbTransaction dbTransaction)
-                    {
-                        await dbTransaction.DisposeAsync().ConfigureAwait(false);
-                    }
-                    else
-                    {
-                        await Task.Run(() => _transaction.Dispose()).ConfigureAwait(false);
-                    }
-                    _transaction = null;
-                }
-
-                if (_connection != null)
-                {
-                    if (_connection.State != ConnectionState.Closed)
-                    {
-                        if (_connection is DbConnection dbConnection)
-                        {
-                            await dbConnection.CloseAsync().ConfigureAwait(false);
                         }
                         else
                         {
-                            await Task.Run(() => _connection.Close()).ConfigureAwait(false);
+                            // RollBackAsync takes Context.DbLock itself, so the lock must not be held
+                            // at this point.
+                            await RollBackAsync().ConfigureAwait(false);
                         }
                     }
-
-                    // Disposal follows Close whether or not the connection was already closed.
-                    if (_connection is DbConnection dbConnection2)
+                }
+                finally
+                {
+                    // DbTransaction and DbConnection are released through their async Dispose. Other
+                    // implementations are released on the thread pool.
+                    // Both happen even when the commit above threw.
+                    if (_transaction != null)
                     {
-                        await dbConnection2.DisposeAsync().ConfigureAwait(false);
+                        if (_transaction is DbTransaction dbTransaction)
+                        {
+                            await dbTransaction.DisposeAsync().ConfigureAwait(false);
+                        }
+                        else
+                        {
+                            await Task.Run(() => _transaction.Dispose()).ConfigureAwait(false);
+                        }
+                        _transaction = null;
                     }
-                    else
+
+                    if (_connection != null)
                     {
-                        await Task.Run(() => _connection.Dispose()).ConfigureAwait(false);
+                        if (_connection.State != ConnectionState.Closed)
+                        {
+                            if (_connection is DbConnection dbConnection)
+                            {
+                                await dbConnection.CloseAsync().ConfigureAwait(false);
+                            }
+                            else
+                            {
+                                await Task.Run(() => _connection.Close()).ConfigureAwait(false);
+                            }
+                        }
+
+                        // Disposal follows Close whether or not the connection was already closed.
+                        if (_connection is DbConnection dbConnection2)
+                        {
+                            await dbConnection2.DisposeAsync().ConfigureAwait(false);
+                        }
+                        else
+                        {
+                            await Task.Run(() => _connection.Dispose()).ConfigureAwait(false);
+                        }
                     }
                 }
 
@@ -1886,6 +1910,7 @@ namespace VelraTro.DataAccess.Dapper
             catch (Exception ex)
             {
                 _logger.LogError(ex, ex.Message);
+                throw;
             }
             finally
             {

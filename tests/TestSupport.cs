@@ -1,4 +1,5 @@
 using System.Data;
+using System.Data.Common;
 using Dapper;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
@@ -56,7 +57,33 @@ namespace VelraTro.DataAccess.Tests
 
         public IDataAccessContext DataContext => Context;
 
-        protected override IDbConnection CreateConnection() => new SqliteConnection(_connectionString);
+        /// <summary>Set before the first statement: the helper then opens a YieldingSqliteConnection.</summary>
+        public bool Yielding { get; set; }
+
+        protected override IDbConnection CreateConnection() => Yielding ? new YieldingSqliteConnection(_connectionString) : new SqliteConnection(_connectionString);
+    }
+
+    /// <summary>
+    /// A SQLite connection whose async open and begin wait before they act, as a networked
+    /// provider's do; SQLite's own complete at once.
+    /// </summary>
+    public class YieldingSqliteConnection : SqliteConnection
+    {
+        public YieldingSqliteConnection(string connectionString) : base(connectionString)
+        {
+        }
+
+        public override async Task OpenAsync(CancellationToken cancellationToken)
+        {
+            await Task.Delay(50, cancellationToken);
+            Open();
+        }
+
+        protected override async ValueTask<DbTransaction> BeginDbTransactionAsync(IsolationLevel isolationLevel, CancellationToken cancellationToken)
+        {
+            await Task.Delay(50, cancellationToken);
+            return BeginTransaction(isolationLevel);
+        }
     }
 
     /// <summary>A fresh database file per test, with the items table.</summary>

@@ -1,3 +1,4 @@
+using System.Data;
 using System.Data.Common;
 using Dapper;
 using DotNetCore.CAP;
@@ -156,6 +157,40 @@ namespace VelraTro.DataAccess.Tests
             }
 
             Assert.Equal(new[] { "kept" }, ReadAll().Select(i => i.Name));
+        }
+
+        [Fact]
+        public async Task ARejectedCommitIsThrownAndDisposalStillClosesTheConnection()
+        {
+            // A deferred foreign key is checked at COMMIT, so the database rejects the commit itself.
+            using (var connection = new SqliteConnection(ConnectionString))
+            {
+                connection.Execute("CREATE TABLE tags (Id INTEGER PRIMARY KEY, ItemId INTEGER REFERENCES items (Id) DEFERRABLE INITIALLY DEFERRED)");
+            }
+            const string orphan = "INSERT INTO tags (ItemId) VALUES (99)";
+            TestDbHelper NewCheckedHelper() => new TestDbHelper(ConnectionString + ";Foreign Keys=True", new DataAccessContext(), new ServiceCollection().BuildServiceProvider());
+
+            var db = NewCheckedHelper();
+            db.Execute(orphan);
+            Assert.Throws<SqliteException>(() => db.Commit());
+            Assert.Throws<SqliteException>(() => db.Dispose());
+            Assert.Equal(ConnectionState.Closed, db.Connection.State);
+
+            var asyncDb = NewCheckedHelper();
+            await asyncDb.ExecuteAsync(orphan);
+            await Assert.ThrowsAsync<SqliteException>(() => asyncDb.CommitAsync());
+            await Assert.ThrowsAsync<SqliteException>(async () => await asyncDb.DisposeAsync());
+            Assert.Equal(ConnectionState.Closed, asyncDb.Connection.State);
+        }
+
+        [Fact]
+        public async Task ConcurrentAsyncCallsOnOneHelperOpenAndBeginOnce()
+        {
+            Seed("a");
+            await using var db = NewHelper();
+            db.Yielding = true;
+
+            Assert.Equal(new[] { 1, 1 }, await Task.WhenAll(db.CountAsync<Item>(""), db.CountAsync<Item>("")));
         }
 
         [Fact]
