@@ -674,7 +674,7 @@ namespace VelraTro.DataAccess.Dapper
         /// Async overloads that take SQL text resolve the token and bake it into a new
         /// CommandDefinition before starting the query.
         /// </summary>
-        public static Task<IEnumerable<object>> QueryWithProfilerAsync(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
+        public static async Task<IEnumerable<object>> QueryWithProfilerAsync(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
@@ -686,7 +686,7 @@ namespace VelraTro.DataAccess.Dapper
                 // Buffered makes Dapper read every row before the task completes, so the
                 // connection is free once the result arrives.
                 CommandDefinition command = new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.Buffered, cancellationToken);
-                return cnn.QueryAsync(command);
+                return await cnn.QueryAsync(command).ConfigureAwait(false);
             }
             finally
             {
@@ -699,13 +699,13 @@ namespace VelraTro.DataAccess.Dapper
         /// CommandDefinition overloads pass the caller's definition through unchanged. Its token is
         /// used as is and is never replaced by the request token.
         /// </summary>
-        public static Task<IEnumerable<object>> QueryWithProfilerAsync(this IDbConnection cnn, CommandDefinition command)
+        public static async Task<IEnumerable<object>> QueryWithProfilerAsync(this IDbConnection cnn, CommandDefinition command)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                return cnn.QueryAsync(command);
+                return await cnn.QueryAsync(command).ConfigureAwait(false);
             }
             finally
             {
@@ -714,13 +714,13 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<object?> QueryFirstWithProfilerAsync(this IDbConnection cnn, CommandDefinition command)
+        public static async Task<object?> QueryFirstWithProfilerAsync(this IDbConnection cnn, CommandDefinition command)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                return cnn.QueryFirstAsync(command);
+                return await cnn.QueryFirstAsync(command).ConfigureAwait(false);
             }
             finally
             {
@@ -729,13 +729,13 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<object?> QueryFirstOrDefaultWithProfilerAsync(this IDbConnection cnn, CommandDefinition command)
+        public static async Task<object?> QueryFirstOrDefaultWithProfilerAsync(this IDbConnection cnn, CommandDefinition command)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                return cnn.QueryFirstOrDefaultAsync(command);
+                return await cnn.QueryFirstOrDefaultAsync(command).ConfigureAwait(false);
             }
             finally
             {
@@ -744,13 +744,13 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<object?> QuerySingleWithProfilerAsync(this IDbConnection cnn, CommandDefinition command)
+        public static async Task<object?> QuerySingleWithProfilerAsync(this IDbConnection cnn, CommandDefinition command)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                return cnn.QuerySingleAsync(command);
+                return await cnn.QuerySingleAsync(command).ConfigureAwait(false);
             }
             finally
             {
@@ -759,13 +759,13 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<object?> QuerySingleOrDefaultWithProfilerAsync(this IDbConnection cnn, CommandDefinition command)
+        public static async Task<object?> QuerySingleOrDefaultWithProfilerAsync(this IDbConnection cnn, CommandDefinition command)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                return cnn.QuerySingleOrDefaultAsync(command);
+                return await cnn.QuerySingleOrDefaultAsync(command).ConfigureAwait(false);
             }
             finally
             {
@@ -774,7 +774,7 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<IEnumerable<T>> QueryWithProfilerAsync<T>(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
+        public static async Task<IEnumerable<T>> QueryWithProfilerAsync<T>(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
@@ -782,7 +782,7 @@ namespace VelraTro.DataAccess.Dapper
             {
                 cancellationToken = GetCancellationToken(cancellationToken);
                 CommandDefinition command = new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.Buffered, cancellationToken);
-                return cnn.QueryAsync<T>(command);
+                return await cnn.QueryAsync<T>(command).ConfigureAwait(false);
             }
             finally
             {
@@ -791,7 +791,7 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<T> QueryFirstWithProfilerAsync<T>(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
+        public static async Task<T> QueryFirstWithProfilerAsync<T>(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
@@ -801,7 +801,7 @@ namespace VelraTro.DataAccess.Dapper
                 // Single-row queries are built with CommandFlags.None, while list queries use
                 // Buffered.
                 CommandDefinition command = new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.None, cancellationToken);
-                return cnn.QueryFirstAsync<T>(command);
+                return await cnn.QueryFirstAsync<T>(command).ConfigureAwait(false);
             }
             finally
             {
@@ -810,7 +810,7 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<T?> QueryFirstOrDefaultWithProfilerAsync<T>(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
+        public static async Task<T?> QueryFirstOrDefaultWithProfilerAsync<T>(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
@@ -818,7 +818,7 @@ namespace VelraTro.DataAccess.Dapper
             {
                 cancellationToken = GetCancellationToken(cancellationToken);
                 CommandDefinition command = new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.None, cancellationToken);
-                return cnn.QueryFirstOrDefaultAsync<T>(command);
+                return await cnn.QueryFirstOrDefaultAsync<T>(command).ConfigureAwait(false);
             }
             finally
             {
@@ -827,7 +827,7 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<T> QuerySingleWithProfilerAsync<T>(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
+        public static async Task<T> QuerySingleWithProfilerAsync<T>(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
@@ -835,7 +835,7 @@ namespace VelraTro.DataAccess.Dapper
             {
                 cancellationToken = GetCancellationToken(cancellationToken);
                 CommandDefinition command = new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.None, cancellationToken);
-                return cnn.QuerySingleAsync<T>(command);
+                return await cnn.QuerySingleAsync<T>(command).ConfigureAwait(false);
             }
             finally
             {
@@ -844,7 +844,7 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<T?> QuerySingleOrDefaultWithProfilerAsync<T>(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
+        public static async Task<T?> QuerySingleOrDefaultWithProfilerAsync<T>(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
@@ -852,7 +852,7 @@ namespace VelraTro.DataAccess.Dapper
             {
                 cancellationToken = GetCancellationToken(cancellationToken);
                 CommandDefinition command = new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.None, cancellationToken);
-                return cnn.QuerySingleOrDefaultAsync<T>(command);
+                return await cnn.QuerySingleOrDefaultAsync<T>(command).ConfigureAwait(false);
             }
             finally
             {
@@ -861,14 +861,14 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<object?> QueryFirstWithProfilerAsync(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
+        public static async Task<object?> QueryFirstWithProfilerAsync(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
                 cancellationToken = GetCancellationToken(cancellationToken);
-                return cnn.QueryFirstAsync(new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.None, cancellationToken));
+                return await cnn.QueryFirstAsync(new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.None, cancellationToken)).ConfigureAwait(false);
             }
             finally
             {
@@ -877,14 +877,14 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<object?> QueryFirstOrDefaultWithProfilerAsync(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
+        public static async Task<object?> QueryFirstOrDefaultWithProfilerAsync(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
                 cancellationToken = GetCancellationToken(cancellationToken);
-                return cnn.QueryFirstOrDefaultAsync(new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.None, cancellationToken));
+                return await cnn.QueryFirstOrDefaultAsync(new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.None, cancellationToken)).ConfigureAwait(false);
             }
             finally
             {
@@ -893,14 +893,14 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<object?> QuerySingleWithProfilerAsync(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
+        public static async Task<object?> QuerySingleWithProfilerAsync(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
                 cancellationToken = GetCancellationToken(cancellationToken);
-                return cnn.QuerySingleAsync(new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.None, cancellationToken));
+                return await cnn.QuerySingleAsync(new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.None, cancellationToken)).ConfigureAwait(false);
             }
             finally
             {
@@ -909,14 +909,14 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<object?> QuerySingleOrDefaultWithProfilerAsync(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
+        public static async Task<object?> QuerySingleOrDefaultWithProfilerAsync(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
                 cancellationToken = GetCancellationToken(cancellationToken);
-                return cnn.QuerySingleOrDefaultAsync(new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.None, cancellationToken));
+                return await cnn.QuerySingleOrDefaultAsync(new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.None, cancellationToken)).ConfigureAwait(false);
             }
             finally
             {
@@ -925,14 +925,14 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<IEnumerable<object>> QueryWithProfilerAsync(this IDbConnection cnn, Type type, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
+        public static async Task<IEnumerable<object>> QueryWithProfilerAsync(this IDbConnection cnn, Type type, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
                 cancellationToken = GetCancellationToken(cancellationToken);
-                return cnn.QueryAsync(type, new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.Buffered, cancellationToken));
+                return await cnn.QueryAsync(type, new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.Buffered, cancellationToken)).ConfigureAwait(false);
             }
             finally
             {
@@ -941,14 +941,14 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<object?> QueryFirstWithProfilerAsync(this IDbConnection cnn, Type type, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
+        public static async Task<object?> QueryFirstWithProfilerAsync(this IDbConnection cnn, Type type, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
                 cancellationToken = GetCancellationToken(cancellationToken);
-                return cnn.QueryFirstAsync(type, new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.None, cancellationToken));
+                return await cnn.QueryFirstAsync(type, new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.None, cancellationToken)).ConfigureAwait(false);
             }
             finally
             {
@@ -957,14 +957,14 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<object?> QueryFirstOrDefaultWithProfilerAsync(this IDbConnection cnn, Type type, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
+        public static async Task<object?> QueryFirstOrDefaultWithProfilerAsync(this IDbConnection cnn, Type type, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
                 cancellationToken = GetCancellationToken(cancellationToken);
-                return cnn.QueryFirstOrDefaultAsync(type, new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.None, cancellationToken));
+                return await cnn.QueryFirstOrDefaultAsync(type, new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.None, cancellationToken)).ConfigureAwait(false);
             }
             finally
             {
@@ -973,7 +973,7 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<object?> QuerySingleWithProfilerAsync(this IDbConnection cnn, Type type, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
+        public static async Task<object?> QuerySingleWithProfilerAsync(this IDbConnection cnn, Type type, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
@@ -981,7 +981,7 @@ namespace VelraTro.DataAccess.Dapper
             {
                 cancellationToken = GetCancellationToken(cancellationToken);
                 CommandDefinition command = new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.None, cancellationToken);
-                return cnn.QuerySingleAsync(type, command);
+                return await cnn.QuerySingleAsync(type, command).ConfigureAwait(false);
             }
             finally
             {
@@ -990,7 +990,7 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<object?> QuerySingleOrDefaultWithProfilerAsync(this IDbConnection cnn, Type type, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
+        public static async Task<object?> QuerySingleOrDefaultWithProfilerAsync(this IDbConnection cnn, Type type, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
@@ -998,7 +998,7 @@ namespace VelraTro.DataAccess.Dapper
             {
                 cancellationToken = GetCancellationToken(cancellationToken);
                 CommandDefinition command = new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.None, cancellationToken);
-                return cnn.QuerySingleOrDefaultAsync(type, command);
+                return await cnn.QuerySingleOrDefaultAsync(type, command).ConfigureAwait(false);
             }
             finally
             {
@@ -1007,13 +1007,13 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<IEnumerable<T>> QueryWithProfilerAsync<T>(this IDbConnection cnn, CommandDefinition command)
+        public static async Task<IEnumerable<T>> QueryWithProfilerAsync<T>(this IDbConnection cnn, CommandDefinition command)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                return cnn.QueryAsync<T>(command);
+                return await cnn.QueryAsync<T>(command).ConfigureAwait(false);
             }
             finally
             {
@@ -1022,13 +1022,13 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<IEnumerable<object>> QueryWithProfilerAsync(this IDbConnection cnn, Type type, CommandDefinition command)
+        public static async Task<IEnumerable<object>> QueryWithProfilerAsync(this IDbConnection cnn, Type type, CommandDefinition command)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                return cnn.QueryAsync(type, command);
+                return await cnn.QueryAsync(type, command).ConfigureAwait(false);
             }
             finally
             {
@@ -1037,13 +1037,13 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<object?> QueryFirstWithProfilerAsync(this IDbConnection cnn, Type type, CommandDefinition command)
+        public static async Task<object?> QueryFirstWithProfilerAsync(this IDbConnection cnn, Type type, CommandDefinition command)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                return cnn.QueryFirstAsync(type, command);
+                return await cnn.QueryFirstAsync(type, command).ConfigureAwait(false);
             }
             finally
             {
@@ -1052,13 +1052,13 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<T> QueryFirstWithProfilerAsync<T>(this IDbConnection cnn, CommandDefinition command)
+        public static async Task<T> QueryFirstWithProfilerAsync<T>(this IDbConnection cnn, CommandDefinition command)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                return cnn.QueryFirstAsync<T>(command);
+                return await cnn.QueryFirstAsync<T>(command).ConfigureAwait(false);
             }
             finally
             {
@@ -1067,13 +1067,13 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<object?> QueryFirstOrDefaultWithProfilerAsync(this IDbConnection cnn, Type type, CommandDefinition command)
+        public static async Task<object?> QueryFirstOrDefaultWithProfilerAsync(this IDbConnection cnn, Type type, CommandDefinition command)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                return cnn.QueryFirstOrDefaultAsync(type, command);
+                return await cnn.QueryFirstOrDefaultAsync(type, command).ConfigureAwait(false);
             }
             finally
             {
@@ -1082,13 +1082,13 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<T?> QueryFirstOrDefaultWithProfilerAsync<T>(this IDbConnection cnn, CommandDefinition command)
+        public static async Task<T?> QueryFirstOrDefaultWithProfilerAsync<T>(this IDbConnection cnn, CommandDefinition command)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                return cnn.QueryFirstOrDefaultAsync<T>(command);
+                return await cnn.QueryFirstOrDefaultAsync<T>(command).ConfigureAwait(false);
             }
             finally
             {
@@ -1097,13 +1097,13 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<object?> QuerySingleWithProfilerAsync(this IDbConnection cnn, Type type, CommandDefinition command)
+        public static async Task<object?> QuerySingleWithProfilerAsync(this IDbConnection cnn, Type type, CommandDefinition command)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                return cnn.QuerySingleAsync(type, command);
+                return await cnn.QuerySingleAsync(type, command).ConfigureAwait(false);
             }
             finally
             {
@@ -1112,13 +1112,13 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<T> QuerySingleWithProfilerAsync<T>(this IDbConnection cnn, CommandDefinition command)
+        public static async Task<T> QuerySingleWithProfilerAsync<T>(this IDbConnection cnn, CommandDefinition command)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                return cnn.QuerySingleAsync<T>(command);
+                return await cnn.QuerySingleAsync<T>(command).ConfigureAwait(false);
             }
             finally
             {
@@ -1127,35 +1127,33 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<object?> QuerySingleOrDefaultWithProfilerAsync(this IDbConnection cnn, Type type, CommandDefinition command)
+        public static async Task<object?> QuerySingleOrDefaultWithProfilerAsync(this IDbConnection cnn, Type type, CommandDefinition command)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                WriteExecuteSqlLog(type: type, methodName: "QuerySingleOrDefaultAsync", sql: command.CommandText, param: command.Parameters);
-                return cnn.QuerySingleOrDefaultAsync(type, command);
+                return await cnn.QuerySingleOrDefaultAsync(type, command).ConfigureAwait(false);
             }
             finally
             {
                 stopwatch.Stop();
-                WriteExecuteSqlLog(methodName: "QuerySingleOrDefaultAsync", sql: command.CommandText, param: command.Parameters, stopwatch: stopwatch);
+                WriteExecuteSqlLog(type: type, methodName: "QuerySingleOrDefaultAsync", sql: command.CommandText, param: command.Parameters, stopwatch: stopwatch);
             }
         }
 
-        public static Task<T?> QuerySingleOrDefaultWithProfilerAsync<T>(this IDbConnection cnn, CommandDefinition command)
+        public static async Task<T?> QuerySingleOrDefaultWithProfilerAsync<T>(this IDbConnection cnn, CommandDefinition command)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                WriteExecuteSqlLog<T>(methodName: "QuerySingleOrDefaultAsync", sql: command.CommandText, param: command.Parameters);
-                return cnn.QuerySingleOrDefaultAsync<T>(command);
+                return await cnn.QuerySingleOrDefaultAsync<T>(command).ConfigureAwait(false);
             }
             finally
             {
                 stopwatch.Stop();
-                WriteExecuteSqlLog(methodName: "QuerySingleOrDefaultAsync", sql: command.CommandText, param: command.Parameters, stopwatch: stopwatch);
+                WriteExecuteSqlLog<T>(methodName: "QuerySingleOrDefaultAsync", sql: command.CommandText, param: command.Parameters, stopwatch: stopwatch);
             }
         }
 
@@ -1163,16 +1161,15 @@ namespace VelraTro.DataAccess.Dapper
         /// Resolves the request token like the other overloads that take SQL text. The task's
         /// result is the affected row count.
         /// </summary>
-        public static Task<int> ExecuteWithProfilerAsync(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
+        public static async Task<int> ExecuteWithProfilerAsync(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                WriteExecuteSqlLog(methodName: "ExecuteAsync", sql: sql, param: param);
                 cancellationToken = GetCancellationToken(cancellationToken);
                 CommandDefinition command = new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.Buffered, cancellationToken);
-                return cnn.ExecuteAsync(command);
+                return await cnn.ExecuteAsync(command).ConfigureAwait(false);
             }
             finally
             {
@@ -1184,13 +1181,13 @@ namespace VelraTro.DataAccess.Dapper
         /// <summary>
         /// Takes its token only from the supplied definition; no request token is added.
         /// </summary>
-        public static Task<int> ExecuteWithProfilerAsync(this IDbConnection cnn, CommandDefinition command)
+        public static async Task<int> ExecuteWithProfilerAsync(this IDbConnection cnn, CommandDefinition command)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                return cnn.ExecuteAsync(command);
+                return await cnn.ExecuteAsync(command).ConfigureAwait(false);
             }
             finally
             {
@@ -1199,7 +1196,7 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<IEnumerable<TReturn>> QueryWithProfilerAsync<TFirst, TSecond, TReturn>(this IDbConnection cnn, string sql, Func<TFirst?, TSecond?, TReturn> map, object? param = null, IDbTransaction? transaction = null, bool buffered = true, string splitOn = "Id", int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
+        public static async Task<IEnumerable<TReturn>> QueryWithProfilerAsync<TFirst, TSecond, TReturn>(this IDbConnection cnn, string sql, Func<TFirst?, TSecond?, TReturn> map, object? param = null, IDbTransaction? transaction = null, bool buffered = true, string splitOn = "Id", int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
@@ -1210,7 +1207,7 @@ namespace VelraTro.DataAccess.Dapper
                 // is enumerated, and the connection stays in use until that finishes.
                 CommandFlags flags = buffered ? CommandFlags.Buffered : CommandFlags.None;
                 CommandDefinition command = new CommandDefinition(sql, param, transaction, commandTimeout, commandType, flags, cancellationToken);
-                return cnn.QueryAsync(command, map, splitOn);
+                return await cnn.QueryAsync(command, map, splitOn).ConfigureAwait(false);
             }
             finally
             {
@@ -1223,13 +1220,13 @@ namespace VelraTro.DataAccess.Dapper
         /// splitOn and map behave as in the SQL-text form, but the token comes only from the
         /// supplied definition.
         /// </summary>
-        public static Task<IEnumerable<TReturn>> QueryWithProfilerAsync<TFirst, TSecond, TReturn>(this IDbConnection cnn, CommandDefinition command, Func<TFirst?, TSecond?, TReturn> map, string splitOn = "Id")
+        public static async Task<IEnumerable<TReturn>> QueryWithProfilerAsync<TFirst, TSecond, TReturn>(this IDbConnection cnn, CommandDefinition command, Func<TFirst?, TSecond?, TReturn> map, string splitOn = "Id")
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                return cnn.QueryAsync(command, map, splitOn);
+                return await cnn.QueryAsync(command, map, splitOn).ConfigureAwait(false);
             }
             finally
             {
@@ -1238,7 +1235,7 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<IEnumerable<TReturn>> QueryWithProfilerAsync<TFirst, TSecond, TThird, TReturn>(this IDbConnection cnn, string sql, Func<TFirst?, TSecond?, TThird?, TReturn> map, object? param = null, IDbTransaction? transaction = null, bool buffered = true, string splitOn = "Id", int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
+        public static async Task<IEnumerable<TReturn>> QueryWithProfilerAsync<TFirst, TSecond, TThird, TReturn>(this IDbConnection cnn, string sql, Func<TFirst?, TSecond?, TThird?, TReturn> map, object? param = null, IDbTransaction? transaction = null, bool buffered = true, string splitOn = "Id", int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
@@ -1247,7 +1244,7 @@ namespace VelraTro.DataAccess.Dapper
                 cancellationToken = GetCancellationToken(cancellationToken);
                 CommandFlags flags = buffered ? CommandFlags.Buffered : CommandFlags.None;
                 CommandDefinition command = new CommandDefinition(sql, param, transaction, commandTimeout, commandType, flags, cancellationToken);
-                return cnn.QueryAsync(command, map, splitOn);
+                return await cnn.QueryAsync(command, map, splitOn).ConfigureAwait(false);
             }
             finally
             {
@@ -1256,13 +1253,13 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<IEnumerable<TReturn>> QueryWithProfilerAsync<TFirst, TSecond, TThird, TReturn>(this IDbConnection cnn, CommandDefinition command, Func<TFirst?, TSecond?, TThird?, TReturn> map, string splitOn = "Id")
+        public static async Task<IEnumerable<TReturn>> QueryWithProfilerAsync<TFirst, TSecond, TThird, TReturn>(this IDbConnection cnn, CommandDefinition command, Func<TFirst?, TSecond?, TThird?, TReturn> map, string splitOn = "Id")
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                return cnn.QueryAsync(command, map, splitOn);
+                return await cnn.QueryAsync(command, map, splitOn).ConfigureAwait(false);
             }
             finally
             {
@@ -1271,7 +1268,7 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<IEnumerable<TReturn>> QueryWithProfilerAsync<TFirst, TSecond, TThird, TFourth, TReturn>(this IDbConnection cnn, string sql, Func<TFirst?, TSecond?, TThird?, TFourth?, TReturn> map, object? param = null, IDbTransaction? transaction = null, bool buffered = true, string splitOn = "Id", int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
+        public static async Task<IEnumerable<TReturn>> QueryWithProfilerAsync<TFirst, TSecond, TThird, TFourth, TReturn>(this IDbConnection cnn, string sql, Func<TFirst?, TSecond?, TThird?, TFourth?, TReturn> map, object? param = null, IDbTransaction? transaction = null, bool buffered = true, string splitOn = "Id", int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
@@ -1279,7 +1276,7 @@ namespace VelraTro.DataAccess.Dapper
             {
                 cancellationToken = GetCancellationToken(cancellationToken);
                 CommandDefinition command = new CommandDefinition(sql, param, transaction, commandTimeout, commandType, buffered ? CommandFlags.Buffered : CommandFlags.None, cancellationToken);
-                return cnn.QueryAsync(command, map, splitOn);
+                return await cnn.QueryAsync(command, map, splitOn).ConfigureAwait(false);
             }
             finally
             {
@@ -1288,13 +1285,13 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<IEnumerable<TReturn>> QueryWithProfilerAsync<TFirst, TSecond, TThird, TFourth, TReturn>(this IDbConnection cnn, CommandDefinition command, Func<TFirst?, TSecond?, TThird?, TFourth?, TReturn> map, string splitOn = "Id")
+        public static async Task<IEnumerable<TReturn>> QueryWithProfilerAsync<TFirst, TSecond, TThird, TFourth, TReturn>(this IDbConnection cnn, CommandDefinition command, Func<TFirst?, TSecond?, TThird?, TFourth?, TReturn> map, string splitOn = "Id")
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                return cnn.QueryAsync(command, map, splitOn);
+                return await cnn.QueryAsync(command, map, splitOn).ConfigureAwait(false);
             }
             finally
             {
@@ -1303,7 +1300,7 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<IEnumerable<TReturn>> QueryWithProfilerAsync<TFirst, TSecond, TThird, TFourth, TFifth, TReturn>(this IDbConnection cnn, string sql, Func<TFirst?, TSecond?, TThird?, TFourth?, TFifth?, TReturn> map, object? param = null, IDbTransaction? transaction = null, bool buffered = true, string splitOn = "Id", int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
+        public static async Task<IEnumerable<TReturn>> QueryWithProfilerAsync<TFirst, TSecond, TThird, TFourth, TFifth, TReturn>(this IDbConnection cnn, string sql, Func<TFirst?, TSecond?, TThird?, TFourth?, TFifth?, TReturn> map, object? param = null, IDbTransaction? transaction = null, bool buffered = true, string splitOn = "Id", int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
@@ -1311,7 +1308,7 @@ namespace VelraTro.DataAccess.Dapper
             {
                 cancellationToken = GetCancellationToken(cancellationToken);
                 CommandDefinition command = new CommandDefinition(sql, param, transaction, commandTimeout, commandType, buffered ? CommandFlags.Buffered : CommandFlags.None, cancellationToken);
-                return cnn.QueryAsync(command, map, splitOn);
+                return await cnn.QueryAsync(command, map, splitOn).ConfigureAwait(false);
             }
             finally
             {
@@ -1320,13 +1317,13 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<IEnumerable<TReturn>> QueryWithProfilerAsync<TFirst, TSecond, TThird, TFourth, TFifth, TReturn>(this IDbConnection cnn, CommandDefinition command, Func<TFirst?, TSecond?, TThird?, TFourth?, TFifth?, TReturn> map, string splitOn = "Id")
+        public static async Task<IEnumerable<TReturn>> QueryWithProfilerAsync<TFirst, TSecond, TThird, TFourth, TFifth, TReturn>(this IDbConnection cnn, CommandDefinition command, Func<TFirst?, TSecond?, TThird?, TFourth?, TFifth?, TReturn> map, string splitOn = "Id")
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                return cnn.QueryAsync(command, map, splitOn);
+                return await cnn.QueryAsync(command, map, splitOn).ConfigureAwait(false);
             }
             finally
             {
@@ -1335,7 +1332,7 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<IEnumerable<TReturn>> QueryWithProfilerAsync<TFirst, TSecond, TThird, TFourth, TFifth, TSixth, TReturn>(this IDbConnection cnn, string sql, Func<TFirst?, TSecond?, TThird?, TFourth?, TFifth?, TSixth?, TReturn> map, object? param = null, IDbTransaction? transaction = null, bool buffered = true, string splitOn = "Id", int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
+        public static async Task<IEnumerable<TReturn>> QueryWithProfilerAsync<TFirst, TSecond, TThird, TFourth, TFifth, TSixth, TReturn>(this IDbConnection cnn, string sql, Func<TFirst?, TSecond?, TThird?, TFourth?, TFifth?, TSixth?, TReturn> map, object? param = null, IDbTransaction? transaction = null, bool buffered = true, string splitOn = "Id", int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
@@ -1344,7 +1341,7 @@ namespace VelraTro.DataAccess.Dapper
                 cancellationToken = GetCancellationToken(cancellationToken);
                 CommandFlags flags = buffered ? CommandFlags.Buffered : CommandFlags.None;
                 CommandDefinition command = new CommandDefinition(sql, param, transaction, commandTimeout, commandType, flags, cancellationToken);
-                return cnn.QueryAsync(command, map, splitOn);
+                return await cnn.QueryAsync(command, map, splitOn).ConfigureAwait(false);
             }
             finally
             {
@@ -1353,13 +1350,13 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<IEnumerable<TReturn>> QueryWithProfilerAsync<TFirst, TSecond, TThird, TFourth, TFifth, TSixth, TReturn>(this IDbConnection cnn, CommandDefinition command, Func<TFirst?, TSecond?, TThird?, TFourth?, TFifth?, TSixth?, TReturn> map, string splitOn = "Id")
+        public static async Task<IEnumerable<TReturn>> QueryWithProfilerAsync<TFirst, TSecond, TThird, TFourth, TFifth, TSixth, TReturn>(this IDbConnection cnn, CommandDefinition command, Func<TFirst?, TSecond?, TThird?, TFourth?, TFifth?, TSixth?, TReturn> map, string splitOn = "Id")
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                return cnn.QueryAsync(command, map, splitOn);
+                return await cnn.QueryAsync(command, map, splitOn).ConfigureAwait(false);
             }
             finally
             {
@@ -1368,7 +1365,7 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<IEnumerable<TReturn>> QueryWithProfilerAsync<TFirst, TSecond, TThird, TFourth, TFifth, TSixth, TSeventh, TReturn>(this IDbConnection cnn, string sql, Func<TFirst?, TSecond?, TThird?, TFourth?, TFifth?, TSixth?, TSeventh?, TReturn> map, object? param = null, IDbTransaction? transaction = null, bool buffered = true, string splitOn = "Id", int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
+        public static async Task<IEnumerable<TReturn>> QueryWithProfilerAsync<TFirst, TSecond, TThird, TFourth, TFifth, TSixth, TSeventh, TReturn>(this IDbConnection cnn, string sql, Func<TFirst?, TSecond?, TThird?, TFourth?, TFifth?, TSixth?, TSeventh?, TReturn> map, object? param = null, IDbTransaction? transaction = null, bool buffered = true, string splitOn = "Id", int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
@@ -1377,7 +1374,7 @@ namespace VelraTro.DataAccess.Dapper
                 cancellationToken = GetCancellationToken(cancellationToken);
                 CommandFlags flags = buffered ? CommandFlags.Buffered : CommandFlags.None;
                 CommandDefinition command = new CommandDefinition(sql, param, transaction, commandTimeout, commandType, flags, cancellationToken);
-                return cnn.QueryAsync(command, map, splitOn);
+                return await cnn.QueryAsync(command, map, splitOn).ConfigureAwait(false);
             }
             finally
             {
@@ -1386,14 +1383,13 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<IEnumerable<TReturn>> QueryWithProfilerAsync<TFirst, TSecond, TThird, TFourth, TFifth, TSixth, TSeventh, TReturn>(this IDbConnection cnn, CommandDefinition command, Func<TFirst?, TSecond?, TThird?, TFourth?, TFifth?, TSixth?, TSeventh?, TReturn> map, string splitOn = "Id")
+        public static async Task<IEnumerable<TReturn>> QueryWithProfilerAsync<TFirst, TSecond, TThird, TFourth, TFifth, TSixth, TSeventh, TReturn>(this IDbConnection cnn, CommandDefinition command, Func<TFirst?, TSecond?, TThird?, TFourth?, TFifth?, TSixth?, TSeventh?, TReturn> map, string splitOn = "Id")
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                WriteExecuteSqlLog(methodName: "QueryAsync", sql: command.CommandText, param: command.Parameters);
-                return cnn.QueryAsync(command, map, splitOn);
+                return await cnn.QueryAsync(command, map, splitOn).ConfigureAwait(false);
             }
             finally
             {
@@ -1406,13 +1402,13 @@ namespace VelraTro.DataAccess.Dapper
         /// Takes no CancellationToken and passes its arguments straight to Dapper, so it never
         /// receives the request abort token.
         /// </summary>
-        public static Task<IEnumerable<TReturn>> QueryWithProfilerAsync<TReturn>(this IDbConnection cnn, string sql, Type[] types, Func<object?[], TReturn> map, object? param = null, IDbTransaction? transaction = null, bool buffered = true, string splitOn = "Id", int? commandTimeout = null, CommandType? commandType = null)
+        public static async Task<IEnumerable<TReturn>> QueryWithProfilerAsync<TReturn>(this IDbConnection cnn, string sql, Type[] types, Func<object?[], TReturn> map, object? param = null, IDbTransaction? transaction = null, bool buffered = true, string splitOn = "Id", int? commandTimeout = null, CommandType? commandType = null)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                return cnn.QueryAsync(sql, types, map, param, transaction, buffered, splitOn, commandTimeout, commandType);
+                return await cnn.QueryAsync(sql, types, map, param, transaction, buffered, splitOn, commandTimeout, commandType).ConfigureAwait(false);
             }
             finally
             {
@@ -1425,7 +1421,7 @@ namespace VelraTro.DataAccess.Dapper
         /// Needs the same reading order and disposal as the synchronous QueryMultiple, and the
         /// request token cancels the command while it runs.
         /// </summary>
-        public static Task<SqlMapper.GridReader> QueryMultipleWithProfilerAsync(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
+        public static async Task<SqlMapper.GridReader> QueryMultipleWithProfilerAsync(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
@@ -1433,7 +1429,7 @@ namespace VelraTro.DataAccess.Dapper
             {
                 cancellationToken = GetCancellationToken(cancellationToken);
                 CommandDefinition command = new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.Buffered, cancellationToken);
-                return cnn.QueryMultipleAsync(command);
+                return await cnn.QueryMultipleAsync(command).ConfigureAwait(false);
             }
             finally
             {
@@ -1442,13 +1438,13 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<SqlMapper.GridReader> QueryMultipleWithProfilerAsync(this IDbConnection cnn, CommandDefinition command)
+        public static async Task<SqlMapper.GridReader> QueryMultipleWithProfilerAsync(this IDbConnection cnn, CommandDefinition command)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                return cnn.QueryMultipleAsync(command);
+                return await cnn.QueryMultipleAsync(command).ConfigureAwait(false);
             }
             finally
             {
@@ -1461,7 +1457,7 @@ namespace VelraTro.DataAccess.Dapper
         /// The returned reader is owned by the caller and must be disposed, as in the synchronous
         /// form.
         /// </summary>
-        public static Task<IDataReader> ExecuteReaderWithProfilerAsync(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
+        public static async Task<IDataReader> ExecuteReaderWithProfilerAsync(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
@@ -1469,7 +1465,7 @@ namespace VelraTro.DataAccess.Dapper
             {
                 cancellationToken = GetCancellationToken(cancellationToken);
                 CommandDefinition command = new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.Buffered, cancellationToken);
-                return cnn.ExecuteReaderAsync(command);
+                return await cnn.ExecuteReaderAsync(command).ConfigureAwait(false);
             }
             finally
             {
@@ -1483,7 +1479,7 @@ namespace VelraTro.DataAccess.Dapper
         /// receiver typed as DbConnection, overload resolution picks these over the IDbConnection
         /// ones.
         /// </summary>
-        public static Task<DbDataReader> ExecuteReaderWithProfilerAsync(this DbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
+        public static async Task<DbDataReader> ExecuteReaderWithProfilerAsync(this DbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
@@ -1491,7 +1487,7 @@ namespace VelraTro.DataAccess.Dapper
             {
                 cancellationToken = GetCancellationToken(cancellationToken);
                 CommandDefinition command = new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.Buffered, cancellationToken);
-                return cnn.ExecuteReaderAsync(command);
+                return await cnn.ExecuteReaderAsync(command).ConfigureAwait(false);
             }
             finally
             {
@@ -1500,13 +1496,13 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<IDataReader> ExecuteReaderWithProfilerAsync(this IDbConnection cnn, CommandDefinition command)
+        public static async Task<IDataReader> ExecuteReaderWithProfilerAsync(this IDbConnection cnn, CommandDefinition command)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                return cnn.ExecuteReaderAsync(command);
+                return await cnn.ExecuteReaderAsync(command).ConfigureAwait(false);
             }
             finally
             {
@@ -1515,13 +1511,13 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<DbDataReader> ExecuteReaderWithProfilerAsync(this DbConnection cnn, CommandDefinition command)
+        public static async Task<DbDataReader> ExecuteReaderWithProfilerAsync(this DbConnection cnn, CommandDefinition command)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                return cnn.ExecuteReaderAsync(command);
+                return await cnn.ExecuteReaderAsync(command).ConfigureAwait(false);
             }
             finally
             {
@@ -1530,13 +1526,13 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<IDataReader> ExecuteReaderWithProfilerAsync(this IDbConnection cnn, CommandDefinition command, CommandBehavior commandBehavior)
+        public static async Task<IDataReader> ExecuteReaderWithProfilerAsync(this IDbConnection cnn, CommandDefinition command, CommandBehavior commandBehavior)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                return cnn.ExecuteReaderAsync(command, commandBehavior);
+                return await cnn.ExecuteReaderAsync(command, commandBehavior).ConfigureAwait(false);
             }
             finally
             {
@@ -1548,13 +1544,13 @@ namespace VelraTro.DataAccess.Dapper
         /// <summary>
         /// commandBehavior is passed through to the provider, as in the IDbConnection form.
         /// </summary>
-        public static Task<DbDataReader> ExecuteReaderWithProfilerAsync(this DbConnection cnn, CommandDefinition command, CommandBehavior commandBehavior)
+        public static async Task<DbDataReader> ExecuteReaderWithProfilerAsync(this DbConnection cnn, CommandDefinition command, CommandBehavior commandBehavior)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                return cnn.ExecuteReaderAsync(command, commandBehavior);
+                return await cnn.ExecuteReaderAsync(command, commandBehavior).ConfigureAwait(false);
             }
             finally
             {
@@ -1563,7 +1559,7 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<object?> ExecuteScalarWithProfilerAsync(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
+        public static async Task<object?> ExecuteScalarWithProfilerAsync(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
@@ -1571,7 +1567,7 @@ namespace VelraTro.DataAccess.Dapper
             {
                 cancellationToken = GetCancellationToken(cancellationToken);
                 CommandDefinition command = new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.Buffered, cancellationToken);
-                return cnn.ExecuteScalarAsync(command);
+                return await cnn.ExecuteScalarAsync(command).ConfigureAwait(false);
             }
             finally
             {
@@ -1584,7 +1580,7 @@ namespace VelraTro.DataAccess.Dapper
         /// Dapper turns a null or DBNull result into default(T), which the nullable return type
         /// allows.
         /// </summary>
-        public static Task<T?> ExecuteScalarWithProfilerAsync<T>(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
+        public static async Task<T?> ExecuteScalarWithProfilerAsync<T>(this IDbConnection cnn, string sql, object? param = null, IDbTransaction? transaction = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
@@ -1592,7 +1588,7 @@ namespace VelraTro.DataAccess.Dapper
             {
                 cancellationToken = GetCancellationToken(cancellationToken);
                 CommandDefinition command = new CommandDefinition(sql, param, transaction, commandTimeout, commandType, CommandFlags.Buffered, cancellationToken);
-                return cnn.ExecuteScalarAsync<T>(command);
+                return await cnn.ExecuteScalarAsync<T>(command).ConfigureAwait(false);
             }
             finally
             {
@@ -1601,13 +1597,13 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
-        public static Task<object?> ExecuteScalarWithProfilerAsync(this IDbConnection cnn, CommandDefinition command)
+        public static async Task<object?> ExecuteScalarWithProfilerAsync(this IDbConnection cnn, CommandDefinition command)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                return cnn.ExecuteScalarAsync(command);
+                return await cnn.ExecuteScalarAsync(command).ConfigureAwait(false);
             }
             finally
             {
@@ -1620,13 +1616,13 @@ namespace VelraTro.DataAccess.Dapper
         /// Takes its token only from the supplied definition, and a null or DBNull result becomes
         /// default(T).
         /// </summary>
-        public static Task<T?> ExecuteScalarWithProfilerAsync<T>(this IDbConnection cnn, CommandDefinition command)
+        public static async Task<T?> ExecuteScalarWithProfilerAsync<T>(this IDbConnection cnn, CommandDefinition command)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             try
             {
-                return cnn.ExecuteScalarAsync<T>(command);
+                return await cnn.ExecuteScalarAsync<T>(command).ConfigureAwait(false);
             }
             finally
             {
@@ -1635,6 +1631,8 @@ namespace VelraTro.DataAccess.Dapper
             }
         }
 
+        static readonly object ConsoleColorLock = new object();
+
         /// <summary>
         /// Writes one entry to the console and picks the foreground colour from the statement's
         /// leading keyword: SELECT green, INSERT and UPDATE yellow, DELETE red. Every other
@@ -1642,28 +1640,33 @@ namespace VelraTro.DataAccess.Dapper
         /// </summary>
         static void WriteExecuteSqlLog(string methodName, string sql, object? param = null, Stopwatch? stopwatch = null)
         {
-            // The current colour is saved before any change so it can be restored after the write.
-            ConsoleColor color = Console.ForegroundColor;
-            // The keyword test is a prefix match with no trimming. SQL that starts with
-            // whitespace, a comment, WITH, MERGE or a stored procedure name prints in the existing
-            // colour. The ordinal ignore-case comparison treats select and SELECT alike.
-            if (sql.StartsWith("SELECT", StringComparison.OrdinalIgnoreCase))
+            // Entries from concurrent calls take turns, so one call's save and restore of the
+            // global colour cannot interleave with another's.
+            lock (ConsoleColorLock)
             {
-                Console.ForegroundColor = ConsoleColor.Green;
-            }
-            else if (sql.StartsWith("UPDATE", StringComparison.OrdinalIgnoreCase) || sql.StartsWith("INSERT", StringComparison.OrdinalIgnoreCase))
-            {
-                Console.ForegroundColor = ConsoleColor.Yellow;
-            }
-            else if (sql.StartsWith("DELETE", StringComparison.OrdinalIgnoreCase))
-            {
-                Console.ForegroundColor = ConsoleColor.Red;
-            }
+                // The current colour is saved before any change so it can be restored after the write.
+                ConsoleColor color = Console.ForegroundColor;
+                // The keyword test is a prefix match with no trimming. SQL that starts with
+                // whitespace, a comment, WITH, MERGE or a stored procedure name prints in the existing
+                // colour. The ordinal ignore-case comparison treats select and SELECT alike.
+                if (sql.StartsWith("SELECT", StringComparison.OrdinalIgnoreCase))
+                {
+                    Console.ForegroundColor = ConsoleColor.Green;
+                }
+                else if (sql.StartsWith("UPDATE", StringComparison.OrdinalIgnoreCase) || sql.StartsWith("INSERT", StringComparison.OrdinalIgnoreCase))
+                {
+                    Console.ForegroundColor = ConsoleColor.Yellow;
+                }
+                else if (sql.StartsWith("DELETE", StringComparison.OrdinalIgnoreCase))
+                {
+                    Console.ForegroundColor = ConsoleColor.Red;
+                }
 
-            Console.WriteLine(GetLoggingMessage(methodName: methodName, sql: sql, param: param, stopwatch: stopwatch));
-            // Restoring the saved colour keeps later console output from inheriting this
-            // statement's colour.
-            Console.ForegroundColor = color;
+                Console.WriteLine(GetLoggingMessage(methodName: methodName, sql: sql, param: param, stopwatch: stopwatch));
+                // Restoring the saved colour keeps later console output from inheriting this
+                // statement's colour.
+                Console.ForegroundColor = color;
+            }
         }
 
         /// <summary>
@@ -1672,22 +1675,25 @@ namespace VelraTro.DataAccess.Dapper
         /// </summary>
         static void WriteExecuteSqlLog(Type type, string methodName, string sql, object? param = null, Stopwatch? stopwatch = null)
         {
-            ConsoleColor color = Console.ForegroundColor;
-            if (sql.StartsWith("SELECT", StringComparison.OrdinalIgnoreCase))
+            lock (ConsoleColorLock)
             {
-                Console.ForegroundColor = ConsoleColor.Green;
-            }
-            else if (sql.StartsWith("UPDATE", StringComparison.OrdinalIgnoreCase) || sql.StartsWith("INSERT", StringComparison.OrdinalIgnoreCase))
-            {
-                Console.ForegroundColor = ConsoleColor.Yellow;
-            }
-            else if (sql.StartsWith("DELETE", StringComparison.OrdinalIgnoreCase))
-            {
-                Console.ForegroundColor = ConsoleColor.Red;
-            }
+                ConsoleColor color = Console.ForegroundColor;
+                if (sql.StartsWith("SELECT", StringComparison.OrdinalIgnoreCase))
+                {
+                    Console.ForegroundColor = ConsoleColor.Green;
+                }
+                else if (sql.StartsWith("UPDATE", StringComparison.OrdinalIgnoreCase) || sql.StartsWith("INSERT", StringComparison.OrdinalIgnoreCase))
+                {
+                    Console.ForegroundColor = ConsoleColor.Yellow;
+                }
+                else if (sql.StartsWith("DELETE", StringComparison.OrdinalIgnoreCase))
+                {
+                    Console.ForegroundColor = ConsoleColor.Red;
+                }
 
-            Console.WriteLine(GetLoggingMessage(type: type, methodName: methodName, sql: sql, param: param, stopwatch: stopwatch));
-            Console.ForegroundColor = color;
+                Console.WriteLine(GetLoggingMessage(type: type, methodName: methodName, sql: sql, param: param, stopwatch: stopwatch));
+                Console.ForegroundColor = color;
+            }
         }
 
         /// <summary>

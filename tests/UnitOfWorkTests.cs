@@ -1,5 +1,6 @@
 using System.Data;
 using System.Data.Common;
+using System.Text.RegularExpressions;
 using Dapper;
 using DotNetCore.CAP;
 using Microsoft.AspNetCore.Http;
@@ -254,7 +255,7 @@ namespace VelraTro.DataAccess.Tests
         }
 
         [Fact]
-        public void TheConsoleLogNamesTheStatementAndMasksOrCutsValues()
+        public async Task TheConsoleLogNamesTheStatementAndMasksOrCutsValues()
         {
             Seed("a");
             var console = Console.Out;
@@ -277,6 +278,12 @@ namespace VelraTro.DataAccess.Tests
                 Assert.StartsWith("执行表名：items", entity);
                 Assert.Contains("执行SQL：SELECT Id, Name FROM items", plain);
                 Assert.DoesNotContain("执行表名", plain);
+
+                // An async call is timed and logged once its statement has run: here after the open.
+                log.GetStringBuilder().Clear();
+                using var closed = new YieldingSqliteConnection(ConnectionString);
+                await closed.ExecuteWithProfilerAsync("SELECT COUNT(*) FROM items");
+                Assert.True(int.Parse(Regex.Match(log.ToString(), @"执行耗时：(\d+)毫秒").Groups[1].Value) >= 40, log.ToString());
             }
             finally
             {
