@@ -1720,20 +1720,20 @@ namespace VelraTro.DataAccess.Dapper
                 // The unqualified TableAttribute is looked up first and takes precedence over the
                 // DataAnnotations one. inherit: true lets an attribute on a base class name the
                 // table for a derived type.
-                var tableAttr1 = type.GetCustomAttribute<TableAttribute>(true);
+                var tableAttribute = type.GetCustomAttribute<TableAttribute>(true);
                 // An attribute whose Name is null or empty counts as absent. The lookup then moves
                 // to the next source and finally keeps type.Name, the short CLR name with no
                 // namespace.
-                if (tableAttr1 != null && !string.IsNullOrEmpty(tableAttr1.Name))
+                if (tableAttribute != null && !string.IsNullOrEmpty(tableAttribute.Name))
                 {
-                    tableName = tableAttr1.Name;
+                    tableName = tableAttribute.Name;
                 }
                 else
                 {
-                    var tableAttr2 = type.GetCustomAttribute<System.ComponentModel.DataAnnotations.Schema.TableAttribute>(true);
-                    if (tableAttr2 != null && !string.IsNullOrEmpty(tableAttr2.Name))
+                    var dataAnnotationsTableAttribute = type.GetCustomAttribute<System.ComponentModel.DataAnnotations.Schema.TableAttribute>(true);
+                    if (dataAnnotationsTableAttribute != null && !string.IsNullOrEmpty(dataAnnotationsTableAttribute.Name))
                     {
-                        tableName = tableAttr2.Name;
+                        tableName = dataAnnotationsTableAttribute.Name;
                     }
                 }
 
