@@ -146,7 +146,7 @@ namespace VelraTro.DataAccess.Dapper
                 // The SQL is logged on failure and the original exception is rethrown unchanged.
                 return Connection.ExecuteWithProfiler(sql, param, _transaction, commandTimeout, commandType);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 _logger.LogError($"Sql：{sql}");
                 throw;
@@ -165,7 +165,7 @@ namespace VelraTro.DataAccess.Dapper
             {
                 return Connection.QueryWithProfiler<T>(sql, param, _transaction, buffered, commandTimeout, commandType);
             }
-            catch (Exception ex) 
+            catch (Exception)
             {
                 _logger.LogError($"Sql：{sql}");
                 throw;
@@ -246,7 +246,7 @@ namespace VelraTro.DataAccess.Dapper
             {
                 return Connection.QueryFirstOrDefaultWithProfiler<T>(sql, param, _transaction, commandTimeout, commandType);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 _logger.LogError($"Sql：{sql}");
                 throw;
@@ -305,7 +305,7 @@ namespace VelraTro.DataAccess.Dapper
             {
                 return Connection.QueryMultipleWithProfiler(sql, param, _transaction, commandTimeout, commandType);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 _logger.LogError($"Sql：{sql}");
                 throw;
@@ -624,7 +624,7 @@ namespace VelraTro.DataAccess.Dapper
                     _ = int.TryParse(result.ToString().Trim(), out count);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 _logger.LogError($"Sql：{strSql}");
                 throw;
@@ -707,7 +707,7 @@ namespace VelraTro.DataAccess.Dapper
             {
                 return await Connection.ExecuteWithProfilerAsync(sql, param, _transaction, commandTimeout, commandType, cancellationToken).ConfigureAwait(false);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 _logger.LogError($"SQL执行失败：{sql}");
                 throw;
@@ -1212,7 +1212,7 @@ namespace VelraTro.DataAccess.Dapper
                 var command = new CommandDefinition(sql, param, _transaction, commandTimeout, commandType, CommandFlags.None, cancellationToken);
                 return await Connection.QueryFirstOrDefaultWithProfilerAsync<T>(command).ConfigureAwait(false);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 _logger.LogError($"SQL执行失败：{sql}");
                 throw;
@@ -1654,14 +1654,12 @@ namespace VelraTro.DataAccess.Dapper
                     // work from being scheduled.
                     if (Connection is DbConnection dbConnection)
                     {
-                        var dbTransaction = await dbConnection.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
-                        _transaction = dbTransaction;
+                        _transaction = await dbConnection.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
                         _logger.LogWarning("[Database Transaction] Starting a new transaction.");
                     }
                     else
                     {
-                        var transaction = await Task.Run(() => Connection.BeginTransaction(), cancellationToken).ConfigureAwait(false);
-                        _transaction = transaction;
+                        _transaction = await Task.Run(() => Connection.BeginTransaction(), cancellationToken).ConfigureAwait(false);
                         _logger.LogWarning("[Database Transaction] Starting a new transaction.");
                     }
 
