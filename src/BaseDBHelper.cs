@@ -193,7 +193,7 @@ namespace VelraTro.DataAccess.Dapper
         public bool Delete<T>(T entity)
         {
             if (entity == null)
-                throw new ArgumentNullException("entity");
+                throw new ArgumentNullException(nameof(entity));
 
             BeginTransaction();
             return DommelMapper.Delete<T>(Connection, entity, _transaction, _logger);
@@ -1544,7 +1544,7 @@ namespace VelraTro.DataAccess.Dapper
                 _logger.LogError($"SQL执行失败：{sql}");
                 // Unlike the synchronous Query, failures are wrapped in a plain Exception. Callers
                 // must inspect InnerException for the provider error.
-                throw new Exception($"数据库查询操作失败", ex);
+                throw new Exception("数据库查询操作失败", ex);
             }
             finally
             {
@@ -1583,7 +1583,7 @@ namespace VelraTro.DataAccess.Dapper
                 _logger.LogError($"多结果集查询失败：{sql}");
                 // Failures are wrapped in a plain Exception carrying the provider error as its
                 // inner exception.
-                throw new Exception($"数据库多结果集操作失败", ex);
+                throw new Exception("数据库多结果集操作失败", ex);
             }
             finally
             {
